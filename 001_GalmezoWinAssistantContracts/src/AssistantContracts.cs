@@ -31,3 +31,33 @@ public static class ShaderTransitionDefaults
 {
     public const string DefaultId = "energy-bloom";
 }
+
+/// <summary>
+/// Motion modes an entity may take; SceneSettings falls back to "manual" for any other value.
+/// </summary>
+public static class OverlayMotionModes
+{
+    public static readonly IReadOnlyList<string> All = ["manual", "walk", "window-top"];
+}
+
+/// <summary>
+/// Renderers an entity may use; SceneSettings maps unknown values to "shader-spot".
+/// </summary>
+public static class AvatarProviders
+{
+    public static readonly IReadOnlyList<string> All = ["shader-spot", "3d-shaded", "pet-shaded", "podium", "point-light"];
+}
+
+public static class AvatarStates
+{
+    public static readonly IReadOnlyList<string> All = ["idle", "listening", "thinking", "speaking"];
+}
+
+/// <summary>
+/// One set of JSON options for the pipe, the settings files and the libraries, so property names
+/// are camelCase everywhere and read back ignoring case.
+/// </summary>
+public static class JsonDefaults
+{
+    public static readonly System.Text.Json.JsonSerializerOptions Options = new(System.Text.Json.JsonSerializerDefaults.Web);
+}

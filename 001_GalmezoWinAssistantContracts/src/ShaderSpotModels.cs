@@ -17,3 +17,16 @@ public sealed record ShaderSpotDocument(
 public sealed record ShaderSpotValidationResult(
     bool Valid,
     IReadOnlyList<string> Errors);
+
+/// <summary>
+/// Same metadata as ShaderSpotDocument, but without the shader source, so lists stay small.
+/// </summary>
+public sealed record ShaderSpotDescriptor(
+    string Id,
+    string Name,
+    string Description,
+    string SourceKind,
+    bool ReadOnly,
+    bool Valid,
+    IReadOnlyList<string>? Errors = null,
+    string? UpdatedAt = null);

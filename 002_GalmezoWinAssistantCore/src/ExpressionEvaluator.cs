@@ -1,4 +1,4 @@
-using Assistant.Contracts;
+using Galmezo.WinAssistant.Contracts;
 using System.Text.Json;
 
 namespace Galmezo.WinAssistant.Core;
