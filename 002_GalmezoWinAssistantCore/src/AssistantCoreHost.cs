@@ -19,30 +19,39 @@ public sealed class AssistantCoreHost : IDisposable
     private readonly DesktopCapability desktop = new(new DesktopHost());
     private readonly FileCapability files = new();
     private readonly ProcessCapability processes = new();
+    private readonly OverlayLink overlay;
     private readonly BehaviorEngine engine;
     private readonly JsonRpcPipeServer server;
 
-    public AssistantCoreHost(string dataRoot, string pipeName = AssistantPipes.Core)
+    public AssistantCoreHost(string dataRoot, string pipeName = AssistantPipes.Core, string overlayPipeName = AssistantPipes.Overlay)
     {
         pets = new PetRegistry(dataRoot);
         spots = new ShaderSpotLibrary(AppContext.BaseDirectory, dataRoot);
         transitions = new ShaderTransitionLibrary(AppContext.BaseDirectory, dataRoot);
         scene = new AvatarSceneService(new SceneSettings(dataRoot), pets, spots, transitions);
+        overlay = new OverlayLink(overlayPipeName, scene.GetScene);
+        scene.Changed += overlay.PushScene;
         engine = new BehaviorEngine(new ScriptRegistry(dataRoot), new ScriptHostCallbacks(
             scene.GetScene,
             (_, payload, _) => Done(() => scene.Create(payload)),
             (_, id, _) => Task.FromResult(scene.Remove(id)),
             (id, position, visible, _) => Done(() => scene.UpdateRuntime(id, position, visible)),
             (id, clip, _) => Done(() => scene.SetClip(id, clip)),
-            (_, _, _) => Task.CompletedTask,
-            (id, effect, durationMs, radius, _) => Done(() => scene.PlayEffect(id, effect, durationMs, radius)),
+            (id, animation, _) => overlay.SetPoseAsync(id, animation),
+            (id, effect, durationMs, radius, _) => PlayEffectAsync(id, effect, durationMs, radius),
             desktop.Find!,
             desktop.Get,
             desktop.FindTextAsync,
             pets.ResolveId!,
             permissions.AuditAsync,
             events.Publish));
-        server = new JsonRpcPipeServer(pipeName, Methods());
+        var methods = Methods();
+        foreach (var method in typeof(AssistantMethods).GetFields().Select(field => (string)field.GetValue(null)!).Where(name => name.StartsWith("overlay.", StringComparison.Ordinal)))
+        {
+            methods[method] = (p, ct) => overlay.ForwardAsync(method, p, ct);
+        }
+
+        server = new JsonRpcPipeServer(pipeName, methods);
     }
 
     /// <summary>
@@ -71,7 +80,7 @@ public sealed class AssistantCoreHost : IDisposable
         [AssistantMethods.AvatarEntityMotionSetMode] = Sync(p => SetMotionMode(p)),
         [AssistantMethods.AvatarEntityMotionPause] = Sync(p => scene.Update(Optional(p, "entityId"), Json(new { motion = new { paused = true } }))),
         [AssistantMethods.AvatarEntityMotionResume] = Sync(p => scene.Update(Optional(p, "entityId"), Json(new { motion = new { paused = false } }))),
-        [AssistantMethods.AvatarEntityEffectPlay] = Sync(p => scene.PlayEffect(Optional(p, "entityId"), Required(p, "name"), (int)(Number(p, "durationMs") ?? 650), (int)(Number(p, "radius") ?? 280))),
+        [AssistantMethods.AvatarEntityEffectPlay] = async (p, _) => await PlayEffectAsync(Optional(p, "entityId"), Required(p, "name"), (int)(Number(p, "durationMs") ?? 650), (int)(Number(p, "radius") ?? 280)),
         [AssistantMethods.AvatarEntityEffectStop] = Sync(p => scene.StopEffect(Optional(p, "entityId"))),
         [AssistantMethods.AvatarEntityStateGet] = Sync(p => engine.GetEntityState(Optional(p, "entityId"))),
         [AssistantMethods.AvatarEntityStateSet] = Sync(p => engine.SetEntityState(Required(p, "scriptId"), Required(p, "entityId"), Required(p, "key"), p.TryGetProperty("value", out var value) ? value : throw new ArgumentException("Missing parameter: value"))),
@@ -136,6 +145,13 @@ public sealed class AssistantCoreHost : IDisposable
             ct),
         [AssistantMethods.AuditTail] = Sync(p => permissions.Tail((int)(Number(p, "limit") ?? 0))),
     };
+
+    private async Task<AvatarEntityEffectStatus> PlayEffectAsync(string? entityId, string name, int durationMs, int radius)
+    {
+        var effect = scene.PlayEffect(entityId, name, durationMs, radius);
+        await overlay.PlayEffectAsync(scene.GetEntity(entityId).Id, name, durationMs, radius);
+        return effect;
+    }
 
     /// <summary>
     /// The call's own members merge into the entity's motion, so mode, windowId, direction and

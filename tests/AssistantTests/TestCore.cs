@@ -13,11 +13,12 @@ internal sealed class TestCore : IDisposable
     private readonly CancellationTokenSource stop = new();
     private readonly AssistantCoreHost host;
 
-    public TestCore(TempFolder data)
+    public TestCore(TempFolder data, string? overlayPipeName = null)
     {
         Data = data;
         PipeName = "galmezo-test-" + Guid.NewGuid().ToString("N");
-        host = new AssistantCoreHost(data.Root, PipeName);
+        OverlayPipeName = overlayPipeName ?? PipeName + "-overlay";
+        host = new AssistantCoreHost(data.Root, PipeName, OverlayPipeName);
         _ = host.RunAsync(stop.Token);
         Client = new JsonRpcPipeClient(PipeName);
     }
@@ -25,6 +26,8 @@ internal sealed class TestCore : IDisposable
     public TempFolder Data { get; }
 
     public string PipeName { get; }
+
+    public string OverlayPipeName { get; }
 
     public JsonRpcPipeClient Client { get; }
 
