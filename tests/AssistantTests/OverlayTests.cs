@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Galmezo.WinAssistant.Contracts;
-using Galmezo.WinAssistant.Overlay;
 
 namespace Galmezo.WinAssistant.Tests;
 
@@ -11,8 +10,7 @@ public sealed class OverlayTests
     {
         using var data = new TempFolder();
         using var core = new TestCore(data);
-        using var stop = new CancellationTokenSource();
-        _ = new OverlayStandIn().RunAsync(core.OverlayPipeName, stop.Token);
+        core.StartOverlay();
 
         var shown = await core.CallAsync(AssistantMethods.OverlayShow, new { component = "shell" });
         Assert.True(shown.GetProperty("visible").GetBoolean());
@@ -39,8 +37,7 @@ public sealed class OverlayTests
             ```
             """);
         using var core = new TestCore(data);
-        using var stop = new CancellationTokenSource();
-        _ = new OverlayStandIn().RunAsync(core.OverlayPipeName, stop.Token);
+        core.StartOverlay();
 
         await core.CallAsync(AssistantMethods.ScriptStart, new { id = "pacer" });
 

@@ -2,6 +2,7 @@ using System.IO.Pipes;
 using System.Text.Json;
 using Galmezo.WinAssistant.Contracts;
 using Galmezo.WinAssistant.Core;
+using Galmezo.WinAssistant.Overlay;
 
 namespace Galmezo.WinAssistant.Tests;
 
@@ -13,17 +14,22 @@ internal sealed class TestCore : IDisposable
     private readonly CancellationTokenSource stop = new();
     private readonly AssistantCoreHost host;
 
-    public TestCore(TempFolder data, string? overlayPipeName = null)
+    public TestCore(TempFolder data)
     {
         Data = data;
         PipeName = "galmezo-test-" + Guid.NewGuid().ToString("N");
-        OverlayPipeName = overlayPipeName ?? PipeName + "-overlay";
+        OverlayPipeName = PipeName + "-overlay";
         host = new AssistantCoreHost(data.Root, PipeName, OverlayPipeName);
         _ = host.RunAsync(stop.Token);
         Client = new JsonRpcPipeClient(PipeName);
     }
 
     public TempFolder Data { get; }
+
+    /// <summary>
+    /// Runs the overlay stand-in on this core's overlay pipe until the core is disposed.
+    /// </summary>
+    public void StartOverlay() => _ = new OverlayStandIn().RunAsync(OverlayPipeName, stop.Token);
 
     public string PipeName { get; }
 
