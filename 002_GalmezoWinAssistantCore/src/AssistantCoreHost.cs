@@ -195,14 +195,14 @@ public sealed class AssistantCoreHost : IDisposable
             PermissionBroker.RunCommandAsync(command, arguments, workingDirectory, ct));
     }
 
-    private static AvatarStatus AvatarStatusOf(AvatarEntityStatus entity) => new(
+    private AvatarStatus AvatarStatusOf(AvatarEntityStatus entity) => new(
         entity.Provider,
         entity.State,
         entity.TransitionStyle,
         entity.SelectedPetId,
-        entity.SelectedPet is null ? [] : [entity.SelectedPet],
+        pets.Snapshot.Pets,
         entity.Renderer,
-        null,
+        pets.Snapshot.Errors,
         entity.TransitionName,
         entity.TransitionError);
 
