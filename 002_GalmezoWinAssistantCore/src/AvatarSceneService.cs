@@ -88,7 +88,7 @@ public sealed class AvatarSceneService
             }
 
             var entity = Merge(SceneSettings.DefaultEntity(id), payload);
-            SaveLocked(scene with { Entities = [.. scene.Entities, entity with { Id = id }] });
+            SaveLocked(scene with { Entities = [.. scene.Entities, entity] });
             return StatusLocked(EntityLocked(id));
         }
     }

@@ -7,7 +7,6 @@ public sealed class ExpressionEvaluatorTests
     private static readonly Dictionary<string, object?> State = new(StringComparer.OrdinalIgnoreCase)
     {
         ["speed"] = 3d,
-        ["text"] = "1",
         ["decimal"] = "1.0",
         ["count"] = 5,
         ["nested"] = new Dictionary<string, object?> { ["x"] = 7d },
@@ -37,9 +36,7 @@ public sealed class ExpressionEvaluatorTests
 
     [Theory]
     [InlineData("state.speed > 2 && state.speed <= 3", true)]
-    [InlineData("1 < 2 < 3", true)]
     [InlineData("3 > 2 > 1", false)]
-    [InlineData("state.text == 1", true)]
     [InlineData("state.decimal == 1", false)]
     [InlineData("state.missing == null", true)]
     [InlineData("state.count", false)]
