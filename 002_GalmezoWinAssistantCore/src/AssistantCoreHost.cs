@@ -149,7 +149,7 @@ public sealed class AssistantCoreHost : IDisposable
     private async Task<AvatarEntityEffectStatus> PlayEffectAsync(string? entityId, string name, int durationMs, int radius)
     {
         var effect = scene.PlayEffect(entityId, name, durationMs, radius);
-        await overlay.PlayEffectAsync(scene.GetEntity(entityId).Id, name, durationMs, radius);
+        await overlay.PlayEffectAsync(string.IsNullOrWhiteSpace(entityId) ? scene.ActiveEntityId! : entityId, name, durationMs, radius);
         return effect;
     }
 

@@ -176,26 +176,18 @@ public sealed class AvatarSceneService
     public AvatarEntityEffectStatus PlayEffect(string? id, string name, int durationMs, int radius)
     {
         var effect = new AvatarEntityEffectStatus(name, durationMs, radius, true);
-        ChangeRuntime(EntityId(id), state => state.Effect = effect);
+        ChangeRuntime(id, state => state.Effect = effect);
         return effect;
     }
 
     public AvatarEntityEffectStatus? StopEffect(string? id)
     {
         AvatarEntityEffectStatus? stopped = null;
-        ChangeRuntime(EntityId(id), state => stopped = state.Effect = state.Effect is null ? null : state.Effect with { Active = false });
+        ChangeRuntime(id, state => stopped = state.Effect = state.Effect is null ? null : state.Effect with { Active = false });
         return stopped;
     }
 
-    private string EntityId(string? id)
-    {
-        lock (sync)
-        {
-            return EntityLocked(id).Id;
-        }
-    }
-
-    private void ChangeRuntime(string id, Action<RuntimeEntity> change)
+    private void ChangeRuntime(string? id, Action<RuntimeEntity> change)
     {
         lock (sync)
         {

@@ -559,7 +559,7 @@ public sealed class BehaviorEngine : IDisposable
     /// Static resolution used during selection: only a whole-string "param.name" reference is
     /// replaced, with no expressions. An unknown name gives null.
     /// </summary>
-    private static string? ResolveString(JsonElement value, IReadOnlyDictionary<string, object?> parameters)
+    internal static string? ResolveString(JsonElement value, IReadOnlyDictionary<string, object?> parameters)
     {
         if (value.ValueKind != JsonValueKind.String)
         {
@@ -770,7 +770,7 @@ public sealed class BehaviorEngine : IDisposable
     /// Only scalars convert; objects and arrays become null, so nested JSON in state or parameters
     /// is dropped.
     /// </summary>
-    private static object? JsonToValue(JsonElement value) => value.ValueKind switch
+    internal static object? JsonToValue(JsonElement value) => value.ValueKind switch
     {
         JsonValueKind.Number => value.GetDouble(),
         JsonValueKind.String => value.GetString(),

@@ -92,12 +92,7 @@ public sealed class DesktopCapability
             return null;
         }
 
-        var text = value.GetString();
-        if (text is not null && text.StartsWith("param.", StringComparison.Ordinal))
-        {
-            text = parameters.TryGetValue(text["param.".Length..], out var bound) ? bound?.ToString() : null;
-        }
-
+        var text = BehaviorEngine.ResolveString(value, parameters);
         return string.IsNullOrWhiteSpace(text) ? null : text;
     }
 }

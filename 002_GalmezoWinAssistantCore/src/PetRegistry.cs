@@ -26,8 +26,7 @@ public sealed class PetRegistry
 
     public PetRegistrySnapshot Reload() => snapshot = Read();
 
-    public PetManifest? Find(string? id) =>
-        snapshot.Pets.FirstOrDefault(pet => string.Equals(pet.Id, id, StringComparison.OrdinalIgnoreCase));
+    public PetManifest? Find(string? id) => Find(snapshot.Pets, id);
 
     /// <summary>
     /// Scripts may name a pet by id or by display name; the id wins when both could match.
@@ -67,7 +66,7 @@ public sealed class PetRegistry
         return new PetRegistrySnapshot(pets, errors);
     }
 
-    private static PetManifest? Find(IEnumerable<PetManifest> pets, string id) =>
+    private static PetManifest? Find(IEnumerable<PetManifest> pets, string? id) =>
         pets.FirstOrDefault(pet => string.Equals(pet.Id, id, StringComparison.OrdinalIgnoreCase));
 
     private static string? ReadPet(string folder, string sourceKind, out PetManifest? pet)

@@ -164,7 +164,7 @@ public static class ScriptParser
                 ReadString(parameter, "label", errors) ?? id,
                 ReadString(parameter, "type", errors) ?? "text",
                 parameter.TryGetProperty("required", out var required) && required.ValueKind == JsonValueKind.True,
-                parameter.TryGetProperty("default", out var value) ? ToValue(value) : null));
+                parameter.TryGetProperty("default", out var value) ? BehaviorEngine.JsonToValue(value) : null));
         }
 
         return result;
@@ -201,13 +201,4 @@ public static class ScriptParser
 
         return value.GetString();
     }
-
-    private static object? ToValue(JsonElement value) => value.ValueKind switch
-    {
-        JsonValueKind.Number => value.GetDouble(),
-        JsonValueKind.String => value.GetString(),
-        JsonValueKind.True => true,
-        JsonValueKind.False => false,
-        _ => null
-    };
 }
