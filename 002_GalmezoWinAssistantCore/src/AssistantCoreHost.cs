@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Galmezo.WinAssistant.Contracts;
+using static Galmezo.WinAssistant.Core.BehaviorEngine;
 
 namespace Galmezo.WinAssistant.Core;
 
@@ -64,75 +65,75 @@ public sealed class AssistantCoreHost : IDisposable
     private Dictionary<string, Func<JsonElement, CancellationToken, Task<object?>>> Methods() => new(StringComparer.Ordinal)
     {
         [AssistantMethods.ScriptList] = Sync(_ => engine.List()),
-        [AssistantMethods.ScriptLoad] = Sync(p => engine.Load(Optional(p, "id")!, Optional(p, "path"))),
-        [AssistantMethods.ScriptValidate] = Sync(p => engine.Validate(Optional(p, "id"), Optional(p, "path"), Optional(p, "content"))),
+        [AssistantMethods.ScriptLoad] = Sync(p => engine.Load(ReadString(p, "id")!, ReadString(p, "path"))),
+        [AssistantMethods.ScriptValidate] = Sync(p => engine.Validate(ReadString(p, "id"), ReadString(p, "path"), ReadString(p, "content"))),
         [AssistantMethods.ScriptStart] = async (p, ct) => await engine.StartAsync(Required(p, "id"), p.TryGetProperty("parameters", out var parameters) ? parameters : null, ct),
         [AssistantMethods.ScriptStop] = async (p, ct) => await engine.StopAsync(Required(p, "id"), ct),
-        [AssistantMethods.ScriptGetStatus] = Sync(p => engine.GetStatus(Optional(p, "id"))),
-        [AssistantMethods.ScriptLogTail] = Sync(p => engine.TailLogs(Optional(p, "id"), (int)(Number(p, "limit") ?? 0))),
+        [AssistantMethods.ScriptGetStatus] = Sync(p => engine.GetStatus(ReadString(p, "id"))),
+        [AssistantMethods.ScriptLogTail] = Sync(p => engine.TailLogs(ReadString(p, "id"), (int)(ReadNumber(p, "limit") ?? 0))),
 
         [AssistantMethods.AvatarEntitiesList] = Sync(_ => scene.GetScene().Entities),
         [AssistantMethods.AvatarEntityCreate] = Sync(p => scene.Create(p)),
         [AssistantMethods.AvatarEntityRemove] = Sync(p => new { removed = scene.Remove(Required(p, "entityId")) }),
         [AssistantMethods.AvatarEntitySelect] = Sync(p => scene.Select(Required(p, "entityId"))),
-        [AssistantMethods.AvatarEntityUpdate] = Sync(p => scene.Update(Optional(p, "entityId"), p)),
-        [AssistantMethods.AvatarEntityResize] = Sync(p => scene.Resize(Optional(p, "entityId"), (int)RequiredNumber(p, "width"), (int)RequiredNumber(p, "height"))),
+        [AssistantMethods.AvatarEntityUpdate] = Sync(p => scene.Update(ReadString(p, "entityId"), p)),
+        [AssistantMethods.AvatarEntityResize] = Sync(p => scene.Resize(ReadString(p, "entityId"), (int)RequiredNumber(p, "width"), (int)RequiredNumber(p, "height"))),
         [AssistantMethods.AvatarEntityMotionSetMode] = Sync(p => SetMotionMode(p)),
-        [AssistantMethods.AvatarEntityMotionPause] = Sync(p => scene.Update(Optional(p, "entityId"), Json(new { motion = new { paused = true } }))),
-        [AssistantMethods.AvatarEntityMotionResume] = Sync(p => scene.Update(Optional(p, "entityId"), Json(new { motion = new { paused = false } }))),
-        [AssistantMethods.AvatarEntityEffectPlay] = async (p, _) => await PlayEffectAsync(Optional(p, "entityId"), Required(p, "name"), (int)(Number(p, "durationMs") ?? 650), (int)(Number(p, "radius") ?? 280)),
-        [AssistantMethods.AvatarEntityEffectStop] = Sync(p => scene.StopEffect(Optional(p, "entityId"))),
-        [AssistantMethods.AvatarEntityStateGet] = Sync(p => engine.GetEntityState(Optional(p, "entityId"))),
+        [AssistantMethods.AvatarEntityMotionPause] = Sync(p => scene.Update(ReadString(p, "entityId"), Json(new { motion = new { paused = true } }))),
+        [AssistantMethods.AvatarEntityMotionResume] = Sync(p => scene.Update(ReadString(p, "entityId"), Json(new { motion = new { paused = false } }))),
+        [AssistantMethods.AvatarEntityEffectPlay] = async (p, _) => await PlayEffectAsync(ReadString(p, "entityId"), Required(p, "name"), (int)(ReadNumber(p, "durationMs") ?? 650), (int)(ReadNumber(p, "radius") ?? 280)),
+        [AssistantMethods.AvatarEntityEffectStop] = Sync(p => StopEffect(ReadString(p, "entityId"))),
+        [AssistantMethods.AvatarEntityStateGet] = Sync(p => engine.GetEntityState(ReadString(p, "entityId"))),
         [AssistantMethods.AvatarEntityStateSet] = Sync(p => engine.SetEntityState(Required(p, "scriptId"), Required(p, "entityId"), Required(p, "key"), p.TryGetProperty("value", out var value) ? value : throw new ArgumentException("Missing parameter: value"))),
         [AssistantMethods.AvatarSceneGetStatus] = Sync(_ => scene.GetScene()),
         [AssistantMethods.AvatarSceneUpdateSettings] = Sync(p => scene.UpdateSettings(p)),
-        [AssistantMethods.AvatarGetStatus] = Sync(p => AvatarStatusOf(scene.GetEntity(Optional(p, "entityId")))),
-        [AssistantMethods.AvatarSetProvider] = Sync(p => AvatarStatusOf(scene.Update(Optional(p, "entityId"), Json(new { provider = Required(p, "provider") })))),
-        [AssistantMethods.AvatarSetState] = Sync(p => AvatarStatusOf(scene.Update(Optional(p, "entityId"), Json(new { state = Required(p, "state") })))),
-        [AssistantMethods.AvatarSetTransitionStyle] = Sync(p => AvatarStatusOf(scene.Update(Optional(p, "entityId"), Json(new { transitionStyle = Required(p, "transitionStyle") })))),
+        [AssistantMethods.AvatarGetStatus] = Sync(p => AvatarStatusOf(scene.GetEntity(ReadString(p, "entityId")))),
+        [AssistantMethods.AvatarSetProvider] = Sync(p => AvatarStatusOf(scene.Update(ReadString(p, "entityId"), Json(new { provider = Required(p, "provider") })))),
+        [AssistantMethods.AvatarSetState] = Sync(p => AvatarStatusOf(scene.Update(ReadString(p, "entityId"), Json(new { state = Required(p, "state") })))),
+        [AssistantMethods.AvatarSetTransitionStyle] = Sync(p => AvatarStatusOf(scene.Update(ReadString(p, "entityId"), Json(new { transitionStyle = Required(p, "transitionStyle") })))),
 
         [AssistantMethods.ShaderSpotList] = Sync(_ => spots.List()),
-        [AssistantMethods.ShaderSpotGet] = Sync(p => spots.Get(Optional(p, "id")!)),
+        [AssistantMethods.ShaderSpotGet] = Sync(p => spots.Get(ReadString(p, "id")!)),
         [AssistantMethods.ShaderSpotValidate] = Sync(p => spots.ValidateSourceGuard(Required(p, "source"))),
-        [AssistantMethods.ShaderSpotSave] = Sync(p => spots.Save(Optional(p, "id")!, Optional(p, "name")!, Optional(p, "description")!, Required(p, "source"), spots.ValidateSourceGuard(Required(p, "source")))),
+        [AssistantMethods.ShaderSpotSave] = Sync(p => Pushed(spots.Save(ReadString(p, "id")!, ReadString(p, "name")!, ReadString(p, "description")!, Required(p, "source"), spots.ValidateSourceGuard(Required(p, "source"))))),
         [AssistantMethods.ShaderSpotDelete] = Sync(p => Deleted(() => spots.Delete(Required(p, "id")))),
         [AssistantMethods.ShaderTransitionList] = Sync(_ => transitions.List()),
-        [AssistantMethods.ShaderTransitionGet] = Sync(p => transitions.Get(Optional(p, "id")!)),
+        [AssistantMethods.ShaderTransitionGet] = Sync(p => transitions.Get(ReadString(p, "id")!)),
         [AssistantMethods.ShaderTransitionValidate] = Sync(p => transitions.ValidateSourceGuard(Required(p, "maskSource"), Required(p, "tintSource"))),
-        [AssistantMethods.ShaderTransitionSave] = Sync(p => transitions.Save(
-            Optional(p, "id")!,
-            Optional(p, "name")!,
-            Optional(p, "description")!,
+        [AssistantMethods.ShaderTransitionSave] = Sync(p => Pushed(transitions.Save(
+            ReadString(p, "id")!,
+            ReadString(p, "name")!,
+            ReadString(p, "description")!,
             Required(p, "maskSource"),
             Required(p, "tintSource"),
-            transitions.ValidateSourceGuard(Required(p, "maskSource"), Required(p, "tintSource")))),
+            transitions.ValidateSourceGuard(Required(p, "maskSource"), Required(p, "tintSource"))))),
         [AssistantMethods.ShaderTransitionDelete] = Sync(p => Deleted(() => transitions.Delete(Required(p, "id")))),
 
         [AssistantMethods.PetList] = Sync(_ => pets.Snapshot),
-        [AssistantMethods.PetSelect] = Sync(p => scene.Update(Optional(p, "entityId"), Json(new
+        [AssistantMethods.PetSelect] = Sync(p => scene.Update(ReadString(p, "entityId"), Json(new
         {
             selectedPetId = pets.ResolveId(Required(p, "petId")) ?? throw new InvalidOperationException("Pet was not found: " + Required(p, "petId")),
         }))),
-        [AssistantMethods.PetReload] = Sync(_ => pets.Reload()),
+        [AssistantMethods.PetReload] = Sync(_ => Pushed(pets.Reload())),
 
-        [AssistantMethods.EventPoll] = Sync(p => events.Poll((long)(Number(p, "after") ?? 0), (int)(Number(p, "limit") ?? 0))),
+        [AssistantMethods.EventPoll] = Sync(p => events.Poll((long)(ReadNumber(p, "after") ?? 0), (int)(ReadNumber(p, "limit") ?? 0))),
 
-        [AssistantMethods.DesktopWindowsList] = Sync(p => desktop.List(Optional(p, "query"))),
+        [AssistantMethods.DesktopWindowsList] = Sync(p => desktop.List(ReadString(p, "query"))),
         [AssistantMethods.DesktopWindowFocus] = Sync(p => desktop.Focus(Required(p, "id"))),
         [AssistantMethods.DesktopWindowGetGeometry] = Sync(p => desktop.GetGeometry(Required(p, "id"))),
         [AssistantMethods.DesktopWindowFind] = Sync(p => desktop.Find(p, new Dictionary<string, object?>())),
         [AssistantMethods.DesktopCaptureScreen] = Sync(_ => new { pngBase64 = Convert.ToBase64String(desktop.CaptureScreen()) }),
         [AssistantMethods.DesktopCaptureWindow] = Sync(p => new { id = Required(p, "id"), pngBase64 = Convert.ToBase64String(desktop.CaptureWindow(Required(p, "id"))) }),
         [AssistantMethods.DesktopVisionFindText] = async (p, ct) => await desktop.FindTextAsync(
-            Optional(p, "windowId"),
-            p.TryGetProperty("rect", out var rect) ? rect.Deserialize<DesktopRect>(JsonDefaults.Options) : null,
+            ReadString(p, "windowId"),
+            ReadDesktopRect(p, "rect"),
             Required(p, "text"),
-            Number(p, "minConfidence") ?? 0,
+            ReadNumber(p, "minConfidence") ?? 0,
             ct),
 
         [AssistantMethods.FileRead] = async (p, ct) => await files.ReadAsync(Required(p, "path"), ct),
-        [AssistantMethods.FileSearch] = async (p, ct) => await files.SearchAsync(Required(p, "root"), Required(p, "query"), Optional(p, "pattern") ?? "*", ct),
-        [AssistantMethods.ProcessList] = Sync(p => processes.List(Optional(p, "query")!)),
+        [AssistantMethods.FileSearch] = async (p, ct) => await files.SearchAsync(Required(p, "root"), Required(p, "query"), ReadString(p, "pattern") ?? "*", ct),
+        [AssistantMethods.ProcessList] = Sync(p => processes.List(ReadString(p, "query")!)),
         [AssistantMethods.FileWriteRequest] = Sync(p => RequestFileWrite(p)),
         [AssistantMethods.ProcessKillRequest] = Sync(p => RequestProcessKill(p)),
         [AssistantMethods.CommandRunRequest] = Sync(p => RequestCommandRun(p)),
@@ -143,14 +144,21 @@ public sealed class AssistantCoreHost : IDisposable
                 ? approved.GetBoolean()
                 : throw new ArgumentException("Missing parameter: approved"),
             ct),
-        [AssistantMethods.AuditTail] = Sync(p => permissions.Tail((int)(Number(p, "limit") ?? 0))),
+        [AssistantMethods.AuditTail] = Sync(p => permissions.Tail((int)(ReadNumber(p, "limit") ?? 0))),
     };
 
     private async Task<AvatarEntityEffectStatus> PlayEffectAsync(string? entityId, string name, int durationMs, int radius)
     {
         var effect = scene.PlayEffect(entityId, name, durationMs, radius);
-        await overlay.PlayEffectAsync(string.IsNullOrWhiteSpace(entityId) ? scene.ActiveEntityId! : entityId, name, durationMs, radius);
+        await overlay.PlayEffectAsync(scene.EntityId(entityId), name, durationMs, radius);
         return effect;
+    }
+
+    private AvatarEntityEffectStatus? StopEffect(string? entityId)
+    {
+        var stopped = scene.StopEffect(entityId);
+        overlay.StopEffect(scene.EntityId(entityId));
+        return stopped;
     }
 
     /// <summary>
@@ -160,13 +168,13 @@ public sealed class AssistantCoreHost : IDisposable
     private AvatarEntityStatus SetMotionMode(JsonElement p)
     {
         Required(p, "mode");
-        return scene.Update(Optional(p, "entityId"), Json(new { motion = p }));
+        return scene.Update(ReadString(p, "entityId"), Json(new { motion = p }));
     }
 
     private PermissionRequest RequestFileWrite(JsonElement p)
     {
         var path = Required(p, "path");
-        var content = Required(p, "content");
+        var content = ReadString(p, "content") ?? throw new ArgumentException("Missing parameter: content");
         return permissions.Request("file.write", Actor(p), $"write {content.Length} characters to {path}", async ct =>
         {
             await files.WriteAsync(path, content, ct);
@@ -190,7 +198,7 @@ public sealed class AssistantCoreHost : IDisposable
         var arguments = p.TryGetProperty("arguments", out var list) && list.ValueKind == JsonValueKind.Array
             ? list.EnumerateArray().Select(item => item.GetString() ?? string.Empty).ToArray()
             : [];
-        var workingDirectory = Optional(p, "workingDirectory");
+        var workingDirectory = ReadString(p, "workingDirectory");
         return permissions.Request("command.run", Actor(p), string.Join(' ', [command, .. arguments]), ct =>
             PermissionBroker.RunCommandAsync(command, arguments, workingDirectory, ct));
     }
@@ -215,25 +223,29 @@ public sealed class AssistantCoreHost : IDisposable
         return Task.CompletedTask;
     }
 
-    private static object Deleted(Action delete)
+    private object Deleted(Action delete)
     {
         delete();
-        return new { deleted = true };
+        return Pushed(new { deleted = true });
+    }
+
+    /// <summary>
+    /// Pets and shaders are not part of the saved scene, yet the scene reports their names and
+    /// errors, so a change to them sends the scene again.
+    /// </summary>
+    private T Pushed<T>(T result)
+    {
+        overlay.PushScene();
+        return result;
     }
 
     private static JsonElement Json(object value) => JsonSerializer.SerializeToElement(value, JsonDefaults.Options);
 
-    private static string Actor(JsonElement p) => Optional(p, "actor") ?? "client";
+    private static string Actor(JsonElement p) => ReadString(p, "actor") ?? "client";
 
     private static string Required(JsonElement p, string name) =>
-        Optional(p, name) is { Length: > 0 } value ? value : throw new ArgumentException("Missing parameter: " + name);
-
-    private static string? Optional(JsonElement p, string name) =>
-        p.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        ReadString(p, name) is { Length: > 0 } value ? value : throw new ArgumentException("Missing parameter: " + name);
 
     private static double RequiredNumber(JsonElement p, string name) =>
-        Number(p, name) ?? throw new ArgumentException("Missing parameter: " + name);
-
-    private static double? Number(JsonElement p, string name) =>
-        p.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number ? value.GetDouble() : null;
+        ReadNumber(p, name) ?? throw new ArgumentException("Missing parameter: " + name);
 }

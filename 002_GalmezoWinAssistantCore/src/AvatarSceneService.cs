@@ -32,14 +32,15 @@ public sealed class AvatarSceneService
 
     public event Action? Changed;
 
-    public string? ActiveEntityId
+    /// <summary>
+    /// The stored spelling of an entity's id (a blank id names the active entity), so what goes to
+    /// the overlay matches the scene it holds.
+    /// </summary>
+    public string EntityId(string? id)
     {
-        get
+        lock (sync)
         {
-            lock (sync)
-            {
-                return scene.ActiveEntityId;
-            }
+            return EntityLocked(id).Id;
         }
     }
 
@@ -140,14 +141,7 @@ public sealed class AvatarSceneService
     }
 
     public AvatarEntityStatus Resize(string? id, int width, int height) =>
-        Update(id, JsonSerializer.SerializeToElement(new
-        {
-            position = new
-            {
-                width = Math.Clamp(width, AvatarSceneLimits.MinEntitySize, AvatarSceneLimits.MaxEntitySize),
-                height = Math.Clamp(height, AvatarSceneLimits.MinEntitySize, AvatarSceneLimits.MaxEntitySize),
-            },
-        }));
+        Update(id, JsonSerializer.SerializeToElement(new { position = new { width, height } }, JsonDefaults.Options));
 
     public AvatarSceneStatus UpdateSettings(JsonElement changes)
     {

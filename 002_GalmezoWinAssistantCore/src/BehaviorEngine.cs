@@ -1723,7 +1723,7 @@ public sealed class BehaviorEngine : IDisposable
         return ExpressionEvaluator.ToNumber(JsonToValue(value));
     }
 
-    private static double? ReadNumber(JsonElement source, string property)
+    internal static double? ReadNumber(JsonElement source, string property)
     {
         if (!source.TryGetProperty(property, out var value) || value.ValueKind != JsonValueKind.Number || !value.TryGetDouble(out var number))
         {
@@ -1733,7 +1733,7 @@ public sealed class BehaviorEngine : IDisposable
         return number;
     }
 
-    private static string? ReadString(JsonElement source, string property)
+    internal static string? ReadString(JsonElement source, string property)
     {
         if (!source.TryGetProperty(property, out var value) || value.ValueKind != JsonValueKind.String)
         {
@@ -1747,7 +1747,7 @@ public sealed class BehaviorEngine : IDisposable
     /// Missing right or bottom edges default to left or top; width and height, when given, override
     /// those edges and negatives count as 0.
     /// </summary>
-    private static DesktopRect? ReadDesktopRect(JsonElement source, string property)
+    internal static DesktopRect? ReadDesktopRect(JsonElement source, string property)
     {
         if (!source.TryGetProperty(property, out var value) || value.ValueKind != JsonValueKind.Object)
         {

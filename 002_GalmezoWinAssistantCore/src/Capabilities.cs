@@ -303,8 +303,7 @@ public sealed class FileCapability
     {
         var fullPath = RequireScopedPath(path);
         var text = await File.ReadAllTextAsync(fullPath, cancellationToken);
-        // "bytes" here is the character count of the decoded text, not the file's size on disk.
-        return new { path = fullPath, text, bytes = text.Length };
+        return new { path = fullPath, text, bytes = new FileInfo(fullPath).Length };
     }
 
     public async Task<object> SearchAsync(string root, string query, string pattern, CancellationToken cancellationToken)

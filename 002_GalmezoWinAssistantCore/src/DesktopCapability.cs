@@ -87,12 +87,7 @@ public sealed class DesktopCapability
 
     private static string? Criterion(JsonElement criteria, string property, IReadOnlyDictionary<string, object?> parameters)
     {
-        if (!criteria.TryGetProperty(property, out var value) || value.ValueKind != JsonValueKind.String)
-        {
-            return null;
-        }
-
-        var text = BehaviorEngine.ResolveString(value, parameters);
+        var text = BehaviorEngine.ReadString(criteria, property) is null ? null : BehaviorEngine.ResolveString(criteria.GetProperty(property), parameters);
         return string.IsNullOrWhiteSpace(text) ? null : text;
     }
 }

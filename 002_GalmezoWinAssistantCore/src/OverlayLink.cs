@@ -55,6 +55,9 @@ public sealed class OverlayLink
         return Task.CompletedTask;
     }
 
+    public void StopEffect(string entityId) =>
+        Post("effect:" + entityId, () => (AssistantMethods.OverlayEntityEffectStop, new { entityId }));
+
     private void Post(string subject, Func<(string Method, object? Parameters)> message)
     {
         lock (sync)

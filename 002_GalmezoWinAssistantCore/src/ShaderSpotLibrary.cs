@@ -253,9 +253,9 @@ public sealed class ShaderSpotLibrary
         var source = string.IsNullOrWhiteSpace(name)
             ? $"custom-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}"
             : name.Trim().ToLowerInvariant();
-        // Every character that is not a letter or digit becomes '-', and leading or trailing
-        // dashes are trimmed, so the name "My Glow!" gives "my-glow".
-        var slug = new string(source.Select(ch => char.IsLetterOrDigit(ch) ? ch : '-').ToArray()).Trim('-');
+        // Every character that is not an ASCII letter or digit becomes '-', and leading or trailing
+        // dashes are trimmed, so the name "My Glow!" gives "my-glow" and "Café Glow" "caf--glow".
+        var slug = new string(source.Select(ch => char.IsAsciiLetterOrDigit(ch) ? ch : '-').ToArray()).Trim('-');
         if (slug.Length == 0)
         {
             slug = $"custom-{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()}";

@@ -1,7 +1,7 @@
 // Stand-in for AssistantOverlay.exe, the overlay renderer. It serves the overlay pipe and keeps an
 // OverlayStatus from the calls it gets (show and hide, pose, mood, speech bubble, position, zones,
-// motion, the synced scene, effects), but it draws nothing and compiles no shader, so its shader
-// validate calls answer valid.
+// motion, the synced scene) and the playing effect of each entity apart from it, but it draws nothing
+// and compiles no shader, so its shader validate calls answer valid.
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Galmezo.WinAssistant.Contracts;

@@ -47,6 +47,26 @@ public sealed class OverlayTests
     }
 
     [Fact]
+    public async Task An_effect_stopped_through_the_core_stops_in_the_overlay()
+    {
+        using var data = new TempFolder();
+        using var core = new TestCore(data);
+        core.StartOverlay();
+
+        // Each created entity re-sends the scene after the effect call, so once the overlay holds
+        // it, the effect call before it has arrived too.
+        await core.CallAsync(AssistantMethods.AvatarEntityEffectPlay, new { name = "sparkle" });
+        await core.CallAsync(AssistantMethods.AvatarEntityCreate, new { id = "cat" });
+        await core.WaitForAsync(AssistantMethods.OverlayGetStatus, null, result => result.GetProperty("scene").GetProperty("entities").GetArrayLength() == 2);
+        await core.CallAsync(AssistantMethods.AvatarEntityEffectStop, new { });
+        await core.CallAsync(AssistantMethods.AvatarEntityCreate, new { id = "dog" });
+        await core.WaitForAsync(AssistantMethods.OverlayGetStatus, null, result => result.GetProperty("scene").GetProperty("entities").GetArrayLength() == 3);
+
+        var playing = await core.CallAsync(AssistantMethods.OverlayEntityEffectStop, new { entityId = "assistant-1" });
+        Assert.Equal(JsonValueKind.Null, playing.ValueKind);
+    }
+
+    [Fact]
     public async Task Without_an_overlay_a_forwarded_call_fails_and_scene_calls_still_answer()
     {
         using var data = new TempFolder();

@@ -31,6 +31,7 @@ public sealed class ShaderLibraryTests
         Assert.Equal(("my-glow", "user", false, "User shader spot"), (saved.Id, saved.SourceKind, saved.ReadOnly, saved.Description));
         Assert.Equal(["classic-cyan", "my-glow"], library.List().Select(item => item.Id));
         Assert.Equal(Glow, library.Get("MY-GLOW").Source);
+        Assert.Equal("caf--glow", library.Save("", "Café Glow", "", Glow, library.ValidateSourceGuard(Glow)).Id);
         library.Delete("my-glow");
         Assert.Equal("missing", library.Get("my-glow").SourceKind);
         Assert.Throws<InvalidOperationException>(() => library.Delete("my-glow"));
