@@ -64,16 +64,16 @@ public sealed class RuntimeSupervisor : IDisposable
             bool shouldSync;
             lock (sync)
             {
-                // Captured before the components are touched. Starting a component clears
-                // sceneSynced, but a runtime that was fully ready and synced is not re-synced just
-                // because of a liveness recheck.
+                // Captured before the components are touched, so a runtime that was fully ready and
+                // synced is not re-synced just because of a liveness recheck. A component started
+                // during this call clears sceneSynced, and that still syncs below.
                 shouldSync = !IsRuntimeReadyLocked() || !sceneSynced;
             }
 
             await EnsureComponentStartedAsync(core, cancellationToken).ConfigureAwait(false);
             await EnsureComponentStartedAsync(overlay, cancellationToken).ConfigureAwait(false);
 
-            if (shouldSync)
+            if (shouldSync || !sceneSynced)
             {
                 await SyncOverlayThroughCoreAsync(cancellationToken).ConfigureAwait(false);
             }

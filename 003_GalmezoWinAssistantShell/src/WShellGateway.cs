@@ -43,13 +43,14 @@ public sealed class WShellGateway : IDisposable
     private string Url => port is null ? string.Empty : $"http://localhost:{port}/";
 
     /// <summary>
-    /// A configured wshellDevUrl (a page served by a development server) wins over the built-in page.
+    /// A configured wshellDevUrl (a page served by a development server) wins over the built-in page,
+    /// and is told the gateway's URL as Cozy Admin is.
     /// </summary>
     public async Task<Uri> EnsureStartedAsync(CancellationToken cancellationToken)
     {
         var url = await StartAsync(cancellationToken);
         var devUrl = LoadConfig().WShellDevUrl;
-        return new Uri(string.IsNullOrWhiteSpace(devUrl) ? url : devUrl);
+        return new Uri(string.IsNullOrWhiteSpace(devUrl) ? url : WithGateway(devUrl, url));
     }
 
     public async Task<Uri> EnsureStartedCozyAdminAsync(CancellationToken cancellationToken)
@@ -61,7 +62,7 @@ public sealed class WShellGateway : IDisposable
             throw new InvalidOperationException("cozyAdminUrl is not set in wshell-launch.json.");
         }
 
-        return new Uri(cozyAdminUrl + (cozyAdminUrl.Contains('?') ? "&" : "?") + "gateway=" + Uri.EscapeDataString(url));
+        return new Uri(WithGateway(cozyAdminUrl, url));
     }
 
     public void Dispose()
@@ -120,18 +121,45 @@ public sealed class WShellGateway : IDisposable
         }
     }
 
+    /// <summary>
+    /// The pages opened at the configured origins may call the API from the browser, preflight
+    /// included; any other origin gets no CORS header. Whatever fails still answers, with 500.
+    /// </summary>
     private async Task HandleAsync(HttpListenerContext context)
     {
+        var request = context.Request;
         var response = context.Response;
         try
         {
-            var (status, contentType, body) = (context.Request.HttpMethod, context.Request.Url!.AbsolutePath) switch
+            (int, string, string) reply;
+            try
             {
-                ("GET", "/") => (200, "text/html; charset=utf-8", Page()),
-                ("GET", "/api/status") => (200, "application/json", Json(new { gateway = Current, runtime = runtime.Current })),
-                ("POST", "/api/rpc") => await CallCoreAsync(context.Request),
-                _ => (404, "application/json", Json(new { error = "Not found." })),
-            };
+                var path = request.Url!.AbsolutePath;
+                var origin = request.Headers["Origin"];
+                var shared = path is "/api/status" or "/api/rpc" && origin is not null && ConfiguredOrigins().Contains(origin, StringComparer.OrdinalIgnoreCase);
+                if (shared)
+                {
+                    response.AddHeader("Access-Control-Allow-Origin", origin!);
+                    response.AddHeader("Access-Control-Allow-Methods", "GET, POST");
+                    response.AddHeader("Access-Control-Allow-Headers", "Content-Type");
+                    response.AddHeader("Vary", "Origin");
+                }
+
+                reply = (request.HttpMethod, path) switch
+                {
+                    ("OPTIONS", _) when shared => (204, "text/plain", string.Empty),
+                    ("GET", "/") => (200, "text/html; charset=utf-8", Page()),
+                    ("GET", "/api/status") => (200, "application/json", Json(new { gateway = Current, runtime = runtime.Current })),
+                    ("POST", "/api/rpc") => await CallCoreAsync(request),
+                    _ => (404, "application/json", Json(new { error = "Not found." })),
+                };
+            }
+            catch (Exception ex)
+            {
+                reply = (500, "application/json", Json(new { error = ex.Message }));
+            }
+
+            var (status, contentType, body) = reply;
             var bytes = Encoding.UTF8.GetBytes(body);
             response.StatusCode = status;
             response.ContentType = contentType;
@@ -155,7 +183,12 @@ public sealed class WShellGateway : IDisposable
         {
             using var reader = new StreamReader(request.InputStream, Encoding.UTF8);
             using var document = JsonDocument.Parse(await reader.ReadToEndAsync());
-            method = document.RootElement.TryGetProperty("method", out var methodElement) ? methodElement.GetString() : null;
+            if (document.RootElement.ValueKind != JsonValueKind.Object)
+            {
+                return (400, "application/json", Json(new { error = "Request body must be a JSON object." }));
+            }
+
+            method = document.RootElement.TryGetProperty("method", out var methodElement) && methodElement.ValueKind == JsonValueKind.String ? methodElement.GetString() : null;
             parameters = document.RootElement.TryGetProperty("params", out var paramsElement) ? paramsElement.Clone() : null;
         }
         catch (JsonException ex)
@@ -165,7 +198,7 @@ public sealed class WShellGateway : IDisposable
 
         if (string.IsNullOrWhiteSpace(method))
         {
-            return (400, "application/json", Json(new { error = "method is required." }));
+            return (400, "application/json", Json(new { error = "method is required, as a string." }));
         }
 
         try
@@ -196,6 +229,17 @@ public sealed class WShellGateway : IDisposable
         return (File.Exists(path) ? JsonSerializer.Deserialize<WShellLaunchConfig>(File.ReadAllText(path)) : null)
             ?? new WShellLaunchConfig(string.Empty, string.Empty);
     }
+
+    private static IEnumerable<string> ConfiguredOrigins()
+    {
+        var config = LoadConfig();
+        return new[] { config.WShellDevUrl, config.CozyAdminUrl }
+            .Where(url => Uri.TryCreate(url, UriKind.Absolute, out _))
+            .Select(url => new Uri(url).GetLeftPart(UriPartial.Authority));
+    }
+
+    private static string WithGateway(string page, string gatewayUrl) =>
+        page + (page.Contains('?') ? "&" : "?") + "gateway=" + Uri.EscapeDataString(gatewayUrl);
 
     private static string Json(object value) => JsonSerializer.Serialize(value, JsonDefaults.Options);
 }

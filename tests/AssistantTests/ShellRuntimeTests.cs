@@ -109,6 +109,8 @@ public sealed class ShellRuntimeTests
         var refused = await http.PostAsJsonAsync("/api/rpc", new { method = AssistantMethods.FileRead, @params = new { } });
         Assert.Equal(HttpStatusCode.BadGateway, refused.StatusCode);
         Assert.Equal("Missing parameter: path", (await refused.Content.ReadFromJsonAsync<JsonElement>()).GetProperty("error").GetString());
+        var notAnObject = await http.PostAsync("/api/rpc", new StringContent("[1]"));
+        Assert.Equal(HttpStatusCode.BadRequest, notAnObject.StatusCode);
     }
 
     [Fact]
@@ -128,6 +130,13 @@ public sealed class ShellRuntimeTests
 
             var own = await gateway.EnsureStartedAsync(CancellationToken.None);
             Assert.Equal("https://admin.example/shell?tab=1&gateway=" + Uri.EscapeDataString(own.ToString()), url.ToString());
+            using var http = new HttpClient { BaseAddress = own };
+            foreach (var (origin, allowed) in new[] { ("https://admin.example", true), ("https://other.example", false) })
+            {
+                using var preflight = new HttpRequestMessage(HttpMethod.Options, "/api/rpc") { Headers = { { "Origin", origin } } };
+                var answer = await http.SendAsync(preflight);
+                Assert.Equal(allowed, answer.Headers.TryGetValues("Access-Control-Allow-Origin", out var allowedOrigin) && allowedOrigin.Single() == origin);
+            }
         }
         finally
         {
