@@ -215,16 +215,16 @@ public sealed class BehaviorEngine : IDisposable
         {
             if (id is null)
             {
-                // Keys are entity ids; ToDictionary throws on a duplicate when two running scripts
-                // hold state for the same entity.
-                return running.Values.SelectMany(script => script.EntityState)
-                    .ToDictionary(item => item.Key, item => item.Value);
+                // One entry per entity, each holding what the one-entity form answers for it.
+                return running.Values.SelectMany(script => script.EntityState.Keys)
+                    .Distinct(StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(entityId => entityId, GetEntityState, StringComparer.OrdinalIgnoreCase);
             }
 
-            // Keyed by script id, so two instances of one script holding this entity throw on the
-            // duplicate key.
+            // Keyed by instance id, the key SetEntityState takes, so two scripts or two instances
+            // of one script holding this entity each get their own entry.
             return running.Values.Where(script => script.EntityState.ContainsKey(id))
-                .ToDictionary(script => script.Script.Id, script => script.EntityState[id]);
+                .ToDictionary(script => script.InstanceId, script => script.EntityState[id]);
         }
     }
 
@@ -729,12 +729,12 @@ public sealed class BehaviorEngine : IDisposable
     }
 
     /// <summary>
-    /// Hash of instance id and start millisecond, printed as hex; uniqueness is not guaranteed.
-    /// Math.Abs throws OverflowException if the hash is int.MinValue.
+    /// Hash of instance id and start millisecond with the sign bit masked off, printed as hex;
+    /// uniqueness is not guaranteed.
     /// </summary>
     private static string GenerateRunId(string instanceId)
     {
-        var value = Math.Abs(HashCode.Combine(instanceId, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()));
+        var value = HashCode.Combine(instanceId, DateTimeOffset.UtcNow.ToUnixTimeMilliseconds()) & int.MaxValue;
         return value.ToString("x", System.Globalization.CultureInfo.InvariantCulture);
     }
 
@@ -806,11 +806,12 @@ public sealed class BehaviorEngine : IDisposable
                 snapshot = running.Values.ToArray();
             }
 
-            // While nothing runs the loop polls every 100 ms and does not advance lastTick, so the
-            // first pass after an idle stretch receives the whole idle time as dt.
+            // While nothing runs the loop polls every 100 ms and keeps lastTick current, so the
+            // first pass after an idle stretch does not receive the idle time as dt.
             if (snapshot.Length == 0)
             {
                 await Task.Delay(100, cancellationToken).ConfigureAwait(false);
+                lastTick = DateTimeOffset.UtcNow;
                 continue;
             }
 
@@ -862,6 +863,13 @@ public sealed class BehaviorEngine : IDisposable
         // alias.
         foreach (var tick in script.Script.Tick.EnumerateArray())
         {
+            // A stopWhen that came true earlier in this pass has stopped the instance and run its
+            // stop actions, so nothing more of the pass runs.
+            if (script.StoppingReason is not null)
+            {
+                return;
+            }
+
             if (!tick.TryGetProperty("forEach", out var forEachValue) || forEachValue.ValueKind != JsonValueKind.String)
             {
                 if (tick.TryGetProperty("do", out var globalActions) && globalActions.ValueKind == JsonValueKind.Array)
@@ -882,6 +890,11 @@ public sealed class BehaviorEngine : IDisposable
 
             foreach (var id in ids)
             {
+                if (script.StoppingReason is not null)
+                {
+                    return;
+                }
+
                 // Entities selected at start whose alias has no initial state object got no entry,
                 // so one is created lazily here.
                 if (!script.EntityState.TryGetValue(id, out var state))
@@ -1005,8 +1018,7 @@ public sealed class BehaviorEngine : IDisposable
             }
 
             // A true stopWhen stops this instance (its stop actions run first) and abandons the
-            // rest of this action list; later tick blocks of the same pass are skipped by the
-            // IsRunning check only on the next pass.
+            // rest of this action list; ExecuteTickAsync then skips the rest of the pass.
             if (action.TryGetProperty("stopWhen", out var stopWhen) && stopWhen.ValueKind == JsonValueKind.String)
             {
                 if (!ExpressionEvaluator.EvaluateBool(stopWhen.GetString(), state, script.ScriptState, script.Parameters, dt, WorkAreaState()))
@@ -1103,7 +1115,7 @@ public sealed class BehaviorEngine : IDisposable
             }
             else if (action.TryGetProperty("moveToward", out var moveTowardValue) && moveTowardValue.ValueKind == JsonValueKind.Object)
             {
-                await MoveTowardAsync(entityId, state, moveTowardValue, dt, cancellationToken).ConfigureAwait(false);
+                await MoveTowardAsync(script, entityId, state, moveTowardValue, dt, cancellationToken).ConfigureAwait(false);
             }
             else if (action.TryGetProperty("animation", out var animationValue) && animationValue.ValueKind == JsonValueKind.Object)
             {
@@ -1233,10 +1245,10 @@ public sealed class BehaviorEngine : IDisposable
         }
 
         var bounds = BoundsForWindow(window, ReadString(options, "area") ?? "window");
-        var speed = ReadNumberExpression(options, "speed", state, dt, 90);
+        var speed = ReadNumberExpression(options, "speed", script, state, dt, 90);
         var directionPath = ReadString(options, "direction") ?? "state.direction";
         var rawDirection = DirectionFromStatePath(state, directionPath);
-        var footOffset = (int)Math.Round(ReadNumberExpression(options, "footOffset", state, dt, 12), MidpointRounding.AwayFromZero);
+        var footOffset = (int)Math.Round(ReadNumberExpression(options, "footOffset", script, state, dt, 12), MidpointRounding.AwayFromZero);
         var x = entity.Position.X + RoundAway(rawDirection * speed * dt);
         var y = bounds.Top - entity.Position.Height + footOffset;
         var maxX = Math.Max(bounds.Left, bounds.Right - entity.Position.Width);
@@ -1393,6 +1405,7 @@ public sealed class BehaviorEngine : IDisposable
     /// put.
     /// </summary>
     private async Task MoveTowardAsync(
+        RunningScript script,
         string entityId,
         Dictionary<string, object?> state,
         JsonElement options,
@@ -1411,7 +1424,7 @@ public sealed class BehaviorEngine : IDisposable
             return;
         }
 
-        var speed = ReadNumberExpression(options, "speed", state, dt, 90);
+        var speed = ReadNumberExpression(options, "speed", script, state, dt, 90);
         var centerX = entity.Position.X + entity.Position.Width / 2d;
         var centerY = entity.Position.Y + entity.Position.Height / 2d;
         var dx = target.X - centerX;
@@ -1704,11 +1717,7 @@ public sealed class BehaviorEngine : IDisposable
         return Math.Sign(number) != 0 ? Math.Sign(number) : 1;
     }
 
-    /// <summary>
-    /// Only state and dt reach this evaluation, not script state or parameters, so "param." or
-    /// "script." names may not resolve here.
-    /// </summary>
-    private static double ReadNumberExpression(JsonElement source, string property, IReadOnlyDictionary<string, object?> state, double dt, double fallback)
+    private static double ReadNumberExpression(JsonElement source, string property, RunningScript script, IReadOnlyDictionary<string, object?> state, double dt, double fallback)
     {
         if (!source.TryGetProperty(property, out var value))
         {
@@ -1717,7 +1726,7 @@ public sealed class BehaviorEngine : IDisposable
 
         if (value.ValueKind == JsonValueKind.String)
         {
-            return ExpressionEvaluator.EvaluateNumber(value.GetString(), state, dt);
+            return ExpressionEvaluator.EvaluateNumber(value.GetString(), state, script.ScriptState, script.Parameters, dt, WorkAreaState());
         }
 
         return ExpressionEvaluator.ToNumber(JsonToValue(value));

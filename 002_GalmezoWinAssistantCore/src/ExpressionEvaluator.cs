@@ -98,7 +98,8 @@ public sealed class ExpressionEvaluator
         var left = ParseAnd();
         while (Match("||"))
         {
-            left = ToBool(left) || ToBool(ParseAnd());
+            var right = ParseAnd();
+            left = ToBool(left) || ToBool(right);
         }
         return left;
     }
@@ -108,7 +109,8 @@ public sealed class ExpressionEvaluator
         var left = ParseCompare();
         while (Match("&&"))
         {
-            left = ToBool(left) && ToBool(ParseCompare());
+            var right = ParseCompare();
+            left = ToBool(left) && ToBool(right);
         }
         return left;
     }

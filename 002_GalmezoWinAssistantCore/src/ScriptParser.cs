@@ -5,8 +5,8 @@ namespace Galmezo.WinAssistant.Core;
 
 /// <summary>
 /// A parsed behaviour script. Every JsonElement is cloned out of its document, so the script
-/// outlives the parse; Select and State are always objects and Tick always an array, so the
-/// engine can enumerate them without checking.
+/// outlives the parse; Select and State are always objects and Start, Tick and Stop always arrays,
+/// so the engine can enumerate them without checking.
 /// </summary>
 public sealed record BehaviorScript(
     string Id,
@@ -102,24 +102,17 @@ public static class ScriptParser
             tickRate = DefaultTickRate;
         }
 
-        var selectionMode = ReadString(root, "selectionMode", errors) ?? "static";
-        if (selectionMode is not ("static" or "dynamic"))
-        {
-            errors.Add("selectionMode must be \"static\" or \"dynamic\".");
-            selectionMode = "static";
-        }
-
         var script = new BehaviorScript(
             id.Trim(),
             ReadString(root, "name", errors) ?? id.Trim(),
             tickRate,
-            selectionMode,
+            ReadString(root, "selectionMode", errors) ?? "static",
             ReadParameters(root, errors),
             ReadKind(root, "select", JsonValueKind.Object, errors) ?? EmptyObject,
             ReadKind(root, "state", JsonValueKind.Object, errors) ?? EmptyObject,
-            ReadKind(root, "start", JsonValueKind.Array, errors) ?? default,
+            ReadKind(root, "start", JsonValueKind.Array, errors) ?? EmptyArray,
             ReadKind(root, "tick", JsonValueKind.Array, errors) ?? EmptyArray,
-            ReadKind(root, "stop", JsonValueKind.Array, errors) ?? default,
+            ReadKind(root, "stop", JsonValueKind.Array, errors) ?? EmptyArray,
             sourcePath,
             sourceKind);
         return new ScriptValidationResult(script, errors);

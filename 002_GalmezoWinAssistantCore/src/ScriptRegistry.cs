@@ -59,10 +59,11 @@ public sealed class ScriptRegistry
         foreach (var source in Discover())
         {
             var parsed = ScriptParser.TryParseFile(source.Path);
-            // Files that fail to parse are skipped silently; their errors never reach the caller.
+            // Files that give no id are skipped; a file with this id but with errors is refused
+            // with them, as ParseFile does.
             if (parsed.Script is not null && string.Equals(parsed.Script.Id, id, StringComparison.OrdinalIgnoreCase))
             {
-                return parsed.Script;
+                return parsed.Errors.Count == 0 ? parsed.Script : ScriptParser.ParseFile(source.Path);
             }
         }
 

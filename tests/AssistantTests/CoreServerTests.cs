@@ -54,13 +54,23 @@ public sealed class CoreServerTests
     {
         using var data = new TempFolder();
         data.Write("scripts/idler.assistant.md", Idler);
+        data.Write("scripts/watcher.assistant.md", Idler.Replace("idler", "watcher"));
+        data.Write("scripts/hasty.assistant.md", "```json\n{ \"id\": \"hasty\", \"tickRate\": \"fast\" }\n```");
         using var core = new TestCore(data);
 
+        var validated = await core.CallAsync(AssistantMethods.ScriptValidate, new { id = "idler" });
+        Assert.Equal(("idler", 0), (validated.GetProperty("script").GetProperty("id").GetString(), validated.GetProperty("errors").GetArrayLength()));
+        var invalid = await core.CallAsync(AssistantMethods.ScriptValidate, new { id = "hasty" });
+        Assert.Contains("tickRate must be a whole number.", invalid.GetProperty("errors")[0].GetString());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => core.CallAsync(AssistantMethods.ScriptStart, new { id = "hasty" }));
         await core.CallAsync(AssistantMethods.ScriptStart, new { id = "idler" });
+        await core.CallAsync(AssistantMethods.ScriptStart, new { id = "watcher" });
         await core.CallAsync(AssistantMethods.AvatarEntityStateSet, new { scriptId = "idler", entityId = "assistant-1", key = "mood", value = "busy" });
 
         var state = await core.CallAsync(AssistantMethods.AvatarEntityStateGet, new { entityId = "assistant-1" });
-        Assert.Equal("busy", state.GetProperty("idler").GetProperty("mood").GetString());
+        Assert.Equal(("busy", "calm"), (state.GetProperty("idler").GetProperty("mood").GetString(), state.GetProperty("watcher").GetProperty("mood").GetString()));
+        var everyEntity = await core.CallAsync(AssistantMethods.AvatarEntityStateGet);
+        Assert.Equal("calm", everyEntity.GetProperty("assistant-1").GetProperty("watcher").GetProperty("mood").GetString());
         var logs = await core.WaitForAsync(AssistantMethods.ScriptLogTail, new { id = "idler", limit = 5 }, result => result.GetArrayLength() >= 3);
         Assert.Equal("tick", logs[logs.GetArrayLength() - 1].GetProperty("message").GetString());
         var status = await core.CallAsync(AssistantMethods.ScriptGetStatus, new { id = "idler" });

@@ -41,6 +41,8 @@ public sealed class ExpressionEvaluatorTests
     [InlineData("state.missing == null", true)]
     [InlineData("state.count", false)]
     [InlineData("!0 || false", true)]
+    [InlineData("false && 1 || true", true)]
+    [InlineData("(true || false) && false", false)]
     [InlineData("0.0000001", false)]
     public void Conditions_follow_the_truth_and_equality_rules(string expression, bool expected)
     {

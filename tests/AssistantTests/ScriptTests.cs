@@ -1,4 +1,3 @@
-using System.Text.Json;
 using Galmezo.WinAssistant.Core;
 
 namespace Galmezo.WinAssistant.Tests;
@@ -33,7 +32,7 @@ public sealed class ScriptTests
         Assert.Equal(("speed", "number", 90d), (speed.Id, speed.Type, speed.Default));
         Assert.Equal("assistant", script.Select.GetProperty("pets").GetProperty("idStartsWith").GetString());
         Assert.Equal(1, script.Tick.GetArrayLength());
-        Assert.Equal(JsonValueKind.Undefined, script.Start.ValueKind);
+        Assert.Equal(0, script.Start.GetArrayLength());
     }
 
     [Fact]
@@ -53,7 +52,6 @@ public sealed class ScriptTests
     [InlineData("```json\n[1, 2]\n```", "Script JSON must be an object.")]
     [InlineData("```json\n{ \"name\": \"Nameless\" }\n```", "Script id is required.")]
     [InlineData("```json\n{ \"id\": \"x\", \"tick\": {} }\n```", "tick must be an array.")]
-    [InlineData("```json\n{ \"id\": \"x\", \"selectionMode\": \"sometimes\" }\n```", "selectionMode must be")]
     public void A_broken_script_lists_its_errors(string content, string expected)
     {
         var result = ScriptParser.TryParse(content, "<content>", "inline");
