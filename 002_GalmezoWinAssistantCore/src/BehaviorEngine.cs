@@ -896,11 +896,15 @@ public sealed class BehaviorEngine : IDisposable
                 }
 
                 // Entities selected at start whose alias has no initial state object got no entry,
-                // so one is created lazily here.
-                if (!script.EntityState.TryGetValue(id, out var state))
+                // so one is created lazily here, under the lock that API calls read it under.
+                Dictionary<string, object?>? state;
+                lock (sync)
                 {
-                    state = MaterializeEntityState(script, alias, id);
-                    script.EntityState[id] = state;
+                    if (!script.EntityState.TryGetValue(id, out state))
+                    {
+                        state = MaterializeEntityState(script, alias, id);
+                        script.EntityState[id] = state;
+                    }
                 }
 
                 await ExecuteActionsAsync(script, id, state, actions, dt, cancellationToken).ConfigureAwait(false);
@@ -919,20 +923,23 @@ public sealed class BehaviorEngine : IDisposable
         script.Selected = targets.Entities;
         script.SelectedWindows = targets.Windows;
         var activeIds = targets.Entities.Values.SelectMany(id => id).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        foreach (var (alias, ids) in targets.Entities)
+        lock (sync)
         {
-            foreach (var id in ids)
+            foreach (var (alias, ids) in targets.Entities)
             {
-                if (!script.EntityState.ContainsKey(id))
+                foreach (var id in ids)
                 {
-                    script.EntityState[id] = MaterializeEntityState(script, alias, id);
+                    if (!script.EntityState.ContainsKey(id))
+                    {
+                        script.EntityState[id] = MaterializeEntityState(script, alias, id);
+                    }
                 }
             }
-        }
 
-        foreach (var staleId in script.EntityState.Keys.Where(id => !activeIds.Contains(id)).ToArray())
-        {
-            script.EntityState.Remove(staleId);
+            foreach (var staleId in script.EntityState.Keys.Where(id => !activeIds.Contains(id)).ToArray())
+            {
+                script.EntityState.Remove(staleId);
+            }
         }
     }
 

@@ -313,10 +313,21 @@ public sealed class FileCapability
         // At most 500 files are scanned and at most 50 hits are returned. Each hit's snippet
         // starts up to 80 characters before the match and is up to 180 characters long. For a
         // match at index 30, the snippet starts at 0.
-        foreach (var file in Directory.EnumerateFiles(scopedRoot, pattern, SearchOption.AllDirectories).Take(500))
+        // Folders the user may not open are skipped, and so is a file that cannot be read, such as
+        // one locked by another program or a broken link.
+        var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = 0, MatchType = MatchType.Win32 };
+        foreach (var file in Directory.EnumerateFiles(scopedRoot, pattern, options).Take(500))
         {
             cancellationToken.ThrowIfCancellationRequested();
-            var text = await File.ReadAllTextAsync(file, cancellationToken);
+            string text;
+            try
+            {
+                text = await File.ReadAllTextAsync(file, cancellationToken);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                continue;
+            }
             var index = text.IndexOf(query, StringComparison.OrdinalIgnoreCase);
             if (index >= 0) results.Add(new { path = file, index, snippet = text.Substring(Math.Max(0, index - 80), Math.Min(180, text.Length - Math.Max(0, index - 80))) });
             if (results.Count >= 50) break;

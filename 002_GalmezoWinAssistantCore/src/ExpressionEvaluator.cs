@@ -185,7 +185,8 @@ public sealed class ExpressionEvaluator
         var token = Next();
         if (token.Kind == TokenKind.Number)
         {
-            return double.Parse(token.Value, System.Globalization.CultureInfo.InvariantCulture);
+            // A malformed number such as "1.2.3" or "." reads as 0, as ToNumber reads any text.
+            return ToNumber(token.Value);
         }
         if (token.Kind == TokenKind.Identifier)
         {

@@ -21,6 +21,13 @@ public sealed class CoreServerTests
         ```
         """;
 
+    private const string Dasher = """
+        ```json
+        { "id": "dasher", "select": { "pets": { "id": "assistant-1" } },
+          "tick": [{ "forEach": "pets", "do": [{ "moveX": "dt * 1000" }, { "stopWhen": "true" }] }] }
+        ```
+        """;
+
     private const string Idler = """
         ```json
         { "id": "idler", "select": { "pets": {} }, "state": { "pets": { "mood": "calm" } },
@@ -33,6 +40,7 @@ public sealed class CoreServerTests
     {
         using var data = new TempFolder();
         data.Write("scripts/stepper.assistant.md", Stepper);
+        data.Write("scripts/dasher.assistant.md", Dasher);
         using var core = new TestCore(data);
 
         await core.CallAsync(AssistantMethods.ScriptStart, new { id = "stepper", parameters = new { step = 7 } });
@@ -47,6 +55,13 @@ public sealed class CoreServerTests
         Assert.Equal("condition", Assert.Single(afterFirst.EnumerateArray()).GetProperty("data").GetProperty("reason").GetString());
         var missing = await Assert.ThrowsAsync<InvalidOperationException>(() => core.CallAsync(AssistantMethods.ScriptStart, new { id = "stepper" }));
         Assert.Equal("Missing script parameter: step", missing.Message);
+
+        // After the loop has idled, the first pass moves by one pass's time, not the idle time.
+        await Task.Delay(1500);
+        await core.CallAsync(AssistantMethods.ScriptStart, new { id = "dasher" });
+        await core.WaitForAsync(AssistantMethods.ScriptGetStatus, new { id = "dasher" }, result => !result.GetProperty("running").GetBoolean());
+        var dashed = (await core.CallAsync(AssistantMethods.AvatarEntitiesList))[0].GetProperty("position").GetProperty("x").GetInt32();
+        Assert.InRange(dashed - (96 + 5 * 7), 1, 500);
     }
 
     [Fact]

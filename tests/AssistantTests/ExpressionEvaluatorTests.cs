@@ -29,6 +29,7 @@ public sealed class ExpressionEvaluatorTests
     [InlineData("state.missing.x", 0)]
     [InlineData("unknown + 1", 1)]
     [InlineData("max(4, 5) + 1", 1)]
+    [InlineData("1.2.3 + 1", 1)]
     public void Numbers_follow_precedence_and_resolve_paths(string expression, double expected)
     {
         Assert.Equal(expected, ExpressionEvaluator.EvaluateNumber(expression, State, ScriptState, Parameters, 0.5, WorkArea), 6);
