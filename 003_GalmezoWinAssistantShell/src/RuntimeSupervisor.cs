@@ -355,6 +355,12 @@ public sealed class RuntimeSupervisor : IDisposable
             // Short pause before relaunching, so a crash that repeats at once does not spin
             // straight into another start.
             await Task.Delay(1000).ConfigureAwait(false);
+            // A stop or dispose during the pause stands, so nothing is launched that no one stops.
+            if (disposed || suppressRestarts)
+            {
+                return;
+            }
+
             await EnsureComponentStartedAsync(component, CancellationToken.None).ConfigureAwait(false);
             // Either component coming back leaves the scene unsynced, because the exit handler
             // cleared sceneSynced. The core is asked to show the overlay again in both cases.
@@ -380,7 +386,10 @@ public sealed class RuntimeSupervisor : IDisposable
         }
         finally
         {
-            gate.Release();
+            if (!disposed)
+            {
+                gate.Release();
+            }
         }
     }
 

@@ -55,6 +55,25 @@ public sealed class ShellRuntimeTests
     }
 
     [Fact]
+    public async Task An_overlay_that_exits_unwatched_is_relaunched_and_shown_by_the_next_EnsureStarted()
+    {
+        using var supervisor = new RuntimeSupervisor();
+        // After a stop, exits are no longer restarted, as with a process the shell only attached to.
+        supervisor.StopOwnedProcesses();
+        await supervisor.EnsureStartedAsync();
+        using (var process = Process.GetProcessById(supervisor.Current.Overlay.ProcessId!.Value))
+        {
+            process.Kill();
+            await process.WaitForExitAsync();
+        }
+
+        await supervisor.EnsureStartedAsync();
+
+        var overlay = (await new JsonRpcPipeClient(AssistantPipes.Overlay).CallAsync(AssistantMethods.OverlayGetStatus))!.Value;
+        Assert.True(overlay.GetProperty("visible").GetBoolean());
+    }
+
+    [Fact]
     public async Task Restart_gives_new_processes()
     {
         using var supervisor = new RuntimeSupervisor();
