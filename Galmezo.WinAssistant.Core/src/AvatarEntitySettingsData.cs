@@ -16,7 +16,7 @@ public sealed record AvatarEntitySettingsData(
     OverlayPosition Position,
     bool Visible,
     OverlayMotionConfig Motion,
-    string ShaderSpotId = "classic-cyan",
+    string ShaderSpotId = ShaderSpotDefaults.DefaultId,
     AvatarEntityMaterial? Material = null,
     AvatarPointLight? Light = null,
     AvatarPodiumSurface? PodiumSurface = null,

@@ -1154,7 +1154,7 @@ public sealed class BehaviorEngine : IDisposable
                 await host.PlayEntityEffectAsync(entityId, effect.GetString()!, duration, radius, cancellationToken).ConfigureAwait(false);
                 await host.AuditAsync(
                     "script:" + script.Script.Id,
-                    "avatar.entity.effect.play",
+                    AssistantMethods.AvatarEntityEffectPlay,
                     entityId + " " + effect.GetString(),
                     "allowed",
                     "ok",

@@ -8,7 +8,7 @@ namespace Galmezo.WinAssistant.Core;
 /// Script code never receives manager objects, file handles, process handles, or UIA automation objects.
 /// </summary>
 public sealed record ScriptHostCallbacks(
-    Func<Galmezo.WinAssistant.Contracts.AvatarSceneStatus> GetScene,
+    Func<AvatarSceneStatus> GetScene,
     Func<string, JsonElement, CancellationToken, Task> CreateEntityAsync,
     Func<string, string, CancellationToken, Task<bool>> RemoveEntityAsync,
     Func<string, OverlayPosition, bool?, CancellationToken, Task> UpdateEntityRuntimeAsync,

@@ -83,7 +83,7 @@ public sealed class ShaderTransitionLibrary
             tintSource.Trim(),
             updatedAt);
         var path = UserPathForId(normalizedId);
-        File.WriteAllText(path, JsonSerializer.Serialize(data, new System.Text.Json.JsonSerializerOptions(JsonDefaults.Options)
+        File.WriteAllText(path, JsonSerializer.Serialize(data, new JsonSerializerOptions(JsonDefaults.Options)
         {
             WriteIndented = true,
         }));
@@ -121,7 +121,7 @@ public sealed class ShaderTransitionLibrary
     /// or this throws.
     /// </summary>
     public string NormalizeIdOrDefault(string id) =>
-        string.IsNullOrWhiteSpace(id) ? "energy-bloom" : NormalizeExistingId(id);
+        string.IsNullOrWhiteSpace(id) ? ShaderTransitionDefaults.DefaultId : NormalizeExistingId(id);
 
     private static void ValidateBody(string source, string label, string expectedReturn, List<string> errors)
     {

@@ -105,12 +105,12 @@ public sealed class SceneSettings {
 			id,
 			"shader-spot",
 			"idle",
-			"energy-bloom",
+			ShaderTransitionDefaults.DefaultId,
 			null,
-			new OverlayPosition(96, 96, 600, 600),
+			new OverlayPosition(96, 96, AvatarSceneLimits.DefaultEntitySize, AvatarSceneLimits.DefaultEntitySize),
 			true,
 			new OverlayMotionConfig("manual", false, null, "right", 90),
-			"classic-cyan",
+			ShaderSpotDefaults.DefaultId,
 			DefaultMaterial,
 			DefaultLight,
 			DefaultPodiumSurface,
@@ -122,7 +122,7 @@ public sealed class SceneSettings {
 		// "A" collapse into one entity. Blank ids become "assistant-{index+1}" from the position
 		// in the capped list.
 		AvatarEntitySettingsData[] entities = data.Entities
-			.Take(32)
+			.Take(AvatarSceneLimits.MaxEntities)
 			.Select((entity, index) => NormalizeEntity(entity, index))
 			.GroupBy(static entity => entity.Id, StringComparer.OrdinalIgnoreCase)
 			.Select(static group => group.First())
@@ -145,8 +145,8 @@ public sealed class SceneSettings {
 		OverlayPosition position = entity.Position;
 		// Zero or negative sizes first become 600, then clamp to 128..1200. For example, -5
 		// becomes 600, 50 becomes 128 and 5000 becomes 1200. X and Y are kept unchanged.
-		int width = Math.Clamp(position.Width <= 0 ? 600 : position.Width, 128, 1200);
-		int height = Math.Clamp(position.Height <= 0 ? 600 : position.Height, 128, 1200);
+		int width = Math.Clamp(position.Width <= 0 ? AvatarSceneLimits.DefaultEntitySize : position.Width, AvatarSceneLimits.MinEntitySize, AvatarSceneLimits.MaxEntitySize);
+		int height = Math.Clamp(position.Height <= 0 ? AvatarSceneLimits.DefaultEntitySize : position.Height, AvatarSceneLimits.MinEntitySize, AvatarSceneLimits.MaxEntitySize);
 		OverlayMotionConfig motion = entity.Motion ?? new OverlayMotionConfig(
 			"manual",
 			false,
@@ -179,7 +179,7 @@ public sealed class SceneSettings {
 			Position = new OverlayPosition(position.X, position.Y, width, height),
 			Motion = motion,
 			ShaderSpotId = string.IsNullOrWhiteSpace(entity.ShaderSpotId)
-				? "classic-cyan"
+				? ShaderSpotDefaults.DefaultId
 				: entity.ShaderSpotId.Trim(),
 			Material = usesShader ? NormalizeMaterial(entity.Material) : entity.Material,
 			Light = provider is "point-light" ? NormalizeLight(entity.Light) : entity.Light,
@@ -291,7 +291,7 @@ public sealed class SceneSettings {
 	/// </summary>
 	private static string NormalizeTransitionStyle(string transitionStyle) =>
 		string.IsNullOrWhiteSpace(transitionStyle)
-			? "energy-bloom"
+			? ShaderTransitionDefaults.DefaultId
 			: transitionStyle.Trim().ToLowerInvariant();
 
 	private sealed record LegacyAvatarSettingsData(

@@ -146,7 +146,7 @@ public sealed class ShaderSpotLibrary
     {
         // A blank id falls back to "classic-cyan".
         return string.IsNullOrWhiteSpace(id)
-            ? "classic-cyan"
+            ? ShaderSpotDefaults.DefaultId
             : NormalizeExistingId(id);
     }
 

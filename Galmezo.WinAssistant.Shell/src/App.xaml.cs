@@ -45,7 +45,7 @@ public sealed record AssistantReleaseInfo(string Version)
 public partial class App : System.Windows.Application
 {
     private NotifyIcon? tray;
-    private readonly JsonRpcPipeClient client = new("galmezo.winassistant.core.v1");
+    private readonly JsonRpcPipeClient client = new(AssistantPipes.Core);
     private readonly RuntimeSupervisor runtime = new();
     /// <summary>
     /// Loaded in a field initializer, so a missing or malformed manifest throws from the App
@@ -95,8 +95,8 @@ public partial class App : System.Windows.Application
 
         menu.Items.Add("Open Web Shell", null, async (_, _) => await OpenWebShellInBrowserAsync());
         menu.Items.Add("Open Web Shell in Cozy Admin", null, async (_, _) => await OpenWebShellInCozyAdminAsync());
-        menu.Items.Add("Show overlay", null, async (_, _) => await CallCoreAsync("overlay.show"));
-        menu.Items.Add("Hide overlay", null, async (_, _) => await CallCoreAsync("overlay.hide"));
+        menu.Items.Add("Show overlay", null, async (_, _) => await CallCoreAsync(AssistantMethods.OverlayShow));
+        menu.Items.Add("Hide overlay", null, async (_, _) => await CallCoreAsync(AssistantMethods.OverlayHide));
         menu.Items.Add("Restart runtime", null, async (_, _) => await RestartRuntimeAsync());
         menu.Items.Add("Quit", null, (_, _) => Shutdown());
 

@@ -18,8 +18,8 @@ public sealed class RuntimeSupervisor : IDisposable
     private readonly string baseDirectory = AppContext.BaseDirectory;
     private readonly RuntimeComponent core;
     private readonly RuntimeComponent overlay;
-    private readonly JsonRpcPipeClient coreClient = new("galmezo.winassistant.core.v1", TimeSpan.FromSeconds(2));
-    private readonly JsonRpcPipeClient overlayClient = new("galmezo.winassistant.overlay.v1", TimeSpan.FromSeconds(2));
+    private readonly JsonRpcPipeClient coreClient = new(AssistantPipes.Core, TimeSpan.FromSeconds(2));
+    private readonly JsonRpcPipeClient overlayClient = new(AssistantPipes.Overlay, TimeSpan.FromSeconds(2));
     private readonly SemaphoreSlim gate = new(1, 1);
     private readonly object sync = new();
     private bool suppressRestarts;
@@ -29,8 +29,8 @@ public sealed class RuntimeSupervisor : IDisposable
 
     public RuntimeSupervisor()
     {
-        core = new RuntimeComponent("Core", "AssistantCore.exe", "permission.pending");
-        overlay = new RuntimeComponent("Overlay", "AssistantOverlay.exe", "overlay.getStatus");
+        core = new RuntimeComponent("Core", "AssistantCore.exe", AssistantMethods.PermissionPending);
+        overlay = new RuntimeComponent("Overlay", "AssistantOverlay.exe", AssistantMethods.OverlayGetStatus);
     }
 
     public event EventHandler<RuntimeStatusSnapshot>? StatusChanged;
@@ -271,7 +271,7 @@ public sealed class RuntimeSupervisor : IDisposable
         try
         {
             await coreClient.CallAsync(
-                "overlay.show",
+                AssistantMethods.OverlayShow,
                 new { Source = "shell-supervisor" },
                 cancellationToken).ConfigureAwait(false);
             lock (sync)

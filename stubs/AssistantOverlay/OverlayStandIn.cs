@@ -27,7 +27,7 @@ public sealed class OverlayStandIn
         Renderer,
         "unavailable",
         new OverlayMotionStatus("manual", false, null, "right", 90),
-        new AvatarStatus("shader-spot", "idle", "energy-bloom", null, [], Renderer));
+        new AvatarStatus("shader-spot", "idle", ShaderTransitionDefaults.DefaultId, null, [], Renderer));
     private JsonElement? scene;
 
     public Task RunAsync(string pipeName, CancellationToken cancellationToken) =>
@@ -121,7 +121,7 @@ public sealed class OverlayStandIn
             : new AvatarStatus(
                 Optional(active, "provider") ?? "shader-spot",
                 Optional(active, "state") ?? "idle",
-                Optional(active, "transitionStyle") ?? "energy-bloom",
+                Optional(active, "transitionStyle") ?? ShaderTransitionDefaults.DefaultId,
                 Optional(active, "selectedPetId"),
                 [],
                 Renderer);
