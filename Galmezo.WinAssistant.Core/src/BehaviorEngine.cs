@@ -434,8 +434,7 @@ public sealed class BehaviorEngine : IDisposable
         var result = new Dictionary<string, object?>(StringComparer.OrdinalIgnoreCase);
         foreach (var parameter in script.Parameters)
         {
-            JsonElement item = default;
-            object? value = source.ValueKind == JsonValueKind.Object && source.TryGetProperty(parameter.Id, out item)
+            object? value = source.ValueKind == JsonValueKind.Object && source.TryGetProperty(parameter.Id, out var item)
                 ? JsonToValue(item)
                 : parameter.Default;
             if (parameter.Required && IsMissingParameter(value))
@@ -1170,8 +1169,6 @@ public sealed class BehaviorEngine : IDisposable
         }
     }
 
-    internal static int RoundPixels(double value) => (int)Math.Round(value, MidpointRounding.AwayFromZero);
-
     private async Task MoveEntityXAsync(string entityId, double delta, CancellationToken cancellationToken)
     {
         var entity = host.GetScene().Entities.FirstOrDefault(item => string.Equals(item.Id, entityId, StringComparison.OrdinalIgnoreCase));
@@ -1180,7 +1177,7 @@ public sealed class BehaviorEngine : IDisposable
             return;
         }
 
-        var position = entity.Position with { X = entity.Position.X + RoundPixels(delta) };
+        var position = entity.Position with { X = entity.Position.X + RoundAway(delta) };
         await host.UpdateEntityRuntimeAsync(entityId, position, null, cancellationToken).ConfigureAwait(false);
     }
 
@@ -1255,7 +1252,7 @@ public sealed class BehaviorEngine : IDisposable
         var speed = ReadNumberExpression(options, "speed", script, state, dt, 90);
         var directionPath = ReadString(options, "direction") ?? "state.direction";
         var rawDirection = DirectionFromStatePath(state, directionPath);
-        var footOffset = (int)Math.Round(ReadNumberExpression(options, "footOffset", script, state, dt, 12), MidpointRounding.AwayFromZero);
+        var footOffset = RoundAway(ReadNumberExpression(options, "footOffset", script, state, dt, 12));
         var x = entity.Position.X + RoundAway(rawDirection * speed * dt);
         var y = bounds.Top - entity.Position.Height + footOffset;
         var maxX = Math.Max(bounds.Left, bounds.Right - entity.Position.Width);
@@ -1770,10 +1767,10 @@ public sealed class BehaviorEngine : IDisposable
             return null;
         }
 
-        var left = value.TryGetProperty("left", out var leftValue) && leftValue.TryGetInt32(out var left0) ? left0 : 0;
-        var top = value.TryGetProperty("top", out var topValue) && topValue.TryGetInt32(out var top0) ? top0 : 0;
-        var right = value.TryGetProperty("right", out var rightValue) && rightValue.TryGetInt32(out var right0) ? right0 : left;
-        var bottom = value.TryGetProperty("bottom", out var bottomValue) && bottomValue.TryGetInt32(out var bottom0) ? bottom0 : top;
+        var left = value.TryGetProperty("left", out var leftValue) && leftValue.TryGetInt32(out var leftNumber) ? leftNumber : 0;
+        var top = value.TryGetProperty("top", out var topValue) && topValue.TryGetInt32(out var topNumber) ? topNumber : 0;
+        var right = value.TryGetProperty("right", out var rightValue) && rightValue.TryGetInt32(out var rightNumber) ? rightNumber : left;
+        var bottom = value.TryGetProperty("bottom", out var bottomValue) && bottomValue.TryGetInt32(out var bottomNumber) ? bottomNumber : top;
         if (value.TryGetProperty("width", out var widthValue) && widthValue.TryGetInt32(out var width))
         {
             right = left + Math.Max(0, width);
